@@ -309,7 +309,7 @@ namespace NeteaseWallpaper
             // Stored paths are re-validated every load, so a moved or uninstalled Node or player
             // is looked up again instead of being used stale.
             if (string.IsNullOrEmpty(info.NodePath) || !File.Exists(info.NodePath))
-                info.NodePath = Util.FindNode();
+                info.NodePath = NodeSetup.Resolve(info.InstallDir, ForceNodeMissing);
             if (string.IsNullOrEmpty(info.NeteasePath) || !File.Exists(info.NeteasePath))
                 info.NeteasePath = Util.FindNetease();
             return info;
@@ -695,9 +695,9 @@ namespace NeteaseWallpaper
                 // character of each relative path.
                 string src = from.TrimEnd('\\');
                 foreach (string d in Directory.GetDirectories(src, "*", SearchOption.AllDirectories))
-                    Directory.CreateDirectory(Path.Combine(to, d.Substring(src.Length).TrimStart('\\')));
+                    Directory.CreateDirectory(Path.Combine(to, d.Substring(src.Length).TrimStart('\\', '/')));
                 foreach (string f in Directory.GetFiles(src, "*", SearchOption.AllDirectories))
-                    File.Copy(f, Path.Combine(to, f.Substring(src.Length).TrimStart('\\')), overwrite);
+                    File.Copy(f, Path.Combine(to, f.Substring(src.Length).TrimStart('\\', '/')), overwrite);
                 return true;
             }
             catch (Exception e)

@@ -105,7 +105,9 @@ namespace NeteaseWallpaper
             try
             {
                 string version = null, baseUrl = null;
-                string[] mirrors = new[] { MirrorPrimary, MirrorFallback };
+                // NODE_MIRROR (when set) takes the primary mirror's place
+                string custom = Environment.GetEnvironmentVariable("NODE_MIRROR");
+                string[] mirrors = new[] { string.IsNullOrEmpty(custom) ? MirrorPrimary : custom, MirrorFallback };
                 foreach (string m in mirrors)
                 {
                     try
