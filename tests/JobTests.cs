@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.IO;
-using System.Threading;
 using Xunit;
 
 namespace NeteaseWallpaper.Tests
@@ -67,7 +66,7 @@ namespace NeteaseWallpaper.Tests
                 Assert.Contains("✔ 网易云已在调试模式运行", m.InstallLog);
 
                 Machine.KillPlayers();
-                m.StartPlayer("");
+                m.StartKept(m.Player, "");
                 Assert.Equal(1, m.Run("start --silent"));
                 Assert.Contains("❌ 网易云正在运行但不是调试模式", m.InstallLog);
             }
@@ -94,8 +93,8 @@ namespace NeteaseWallpaper.Tests
             using (Machine m = new Machine())
             {
                 Assert.Equal(0, m.Run("install --silent --autostart"));
-                m.StartPlayer("--remote-debugging-port=9222");
-                for (int i = 0; i < 50 && !Machine.HttpOk("http://127.0.0.1:9222/json/version"); i++) Thread.Sleep(100);
+                m.StartKept(m.Player, "--remote-debugging-port=9222");
+                Machine.WaitFor("http://127.0.0.1:9222/json/version");
 
                 Assert.Equal(0, m.Run("uninstall --silent"));
                 Assert.Contains("✔ 已还原网易云界面", m.InstallLog);
@@ -116,7 +115,7 @@ namespace NeteaseWallpaper.Tests
                 Assert.Contains("❌ 两个镜像都拿不到 Node 版本列表", m.InstallLog);
 
                 m.StartKept("bash", "\"" + Path.Combine(Machine.Repo, "stubs", "node-mirror", "serve.sh") + "\" 18765");
-                for (int i = 0; i < 100 && !Machine.HttpOk("http://127.0.0.1:18765/index.json"); i++) Thread.Sleep(100);
+                Machine.WaitFor("http://127.0.0.1:18765/index.json");
                 m.Env["NODE_MIRROR"] = "http://127.0.0.1:18765";
                 Assert.Equal(0, m.Run("install --silent --force-node-missing"));
                 Assert.Contains("选中版本 v22.12.0", m.InstallLog);

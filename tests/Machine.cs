@@ -43,19 +43,19 @@ namespace NeteaseWallpaper.Tests
         public void StartBridge()
         {
             started.Add(Start("node", "server.js", InstallDir));
-            for (int i = 0; i < 50 && !HttpOk("http://127.0.0.1:3210/health"); i++) Thread.Sleep(100);
+            WaitFor("http://127.0.0.1:3210/health");
         }
 
-        public void StartPlayer(string args)
+        // Started in $HOME and killed when the test ends
+        public void StartKept(string exe, string args)
         {
-            started.Add(Start(Player, args, Home));
+            started.Add(Start(exe, args, Home));
         }
 
-        public Process StartKept(string exe, string args)
+        // Polls the URL for up to 10 s
+        public static void WaitFor(string url)
         {
-            Process p = Start(exe, args, Home);
-            started.Add(p);
-            return p;
+            for (int i = 0; i < 100 && !HttpOk(url); i++) Thread.Sleep(100);
         }
 
         // Kills the player; waits until no process of that name is left (zombies included)
