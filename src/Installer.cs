@@ -409,8 +409,10 @@ namespace NeteaseWallpaper
             try
             {
                 // cmd.exe reads the batch file in the console code page, so a non-ASCII Node path
-                // could be garbled; in that case the script relies on node being on PATH.
-                string nodeRef = IsAscii(node) ? "\"" + node + "\"" : "node";
+                // could be garbled; the portable Node is then named relative to the script, any
+                // other Node is expected on PATH.
+                string nodeRef = IsAscii(node) ? "\"" + node + "\""
+                    : string.Equals(node, Path.Combine(dir, "node", "node.exe"), StringComparison.OrdinalIgnoreCase) ? "\"%~dp0node\\node.exe\"" : "node";
                 string content =
                     "@echo off\r\n" +
                     "cd /d \"%~dp0\"\r\n" +

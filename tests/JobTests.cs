@@ -108,7 +108,7 @@ namespace NeteaseWallpaper.Tests
         [Fact]
         public void Portable_node_comes_from_the_mirror_and_fails_without_one()
         {
-            using (Machine m = new Machine())
+            using (Machine m = new Machine("用户-"))
             {
                 m.Env["NODE_MIRROR"] = "http://127.0.0.1:1";
                 Assert.Equal(1, m.Run("install --silent --force-node-missing"));
@@ -123,6 +123,10 @@ namespace NeteaseWallpaper.Tests
                 Assert.Contains(node.Replace("/", "\\/"), File.ReadAllText(Path.Combine(m.InstallDir, "install.json")));
                 Process p = Process.Start(new ProcessStartInfo("mono", "\"" + node + "\" --version") { UseShellExecute = false, RedirectStandardOutput = true });
                 Assert.StartsWith("v", p.StandardOutput.ReadToEnd());
+                // service.cmd must call that Node even though the path is not ASCII
+                string line = File.ReadAllLines(Path.Combine(m.InstallDir, "service.cmd"))[2];
+                string called = line.Substring(0, line.IndexOf(" \"%~dp0server.js")).Trim('"').Replace("%~dp0", m.InstallDir + "/");
+                Assert.True(File.Exists(called.Replace('\\', '/')), line);
             }
         }
     }

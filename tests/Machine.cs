@@ -14,12 +14,13 @@ namespace NeteaseWallpaper.Tests
     {
         public static readonly string Repo = FindRepo();
         public static readonly string Exe = Path.Combine(Repo, "src", "bin", "Debug", "net48", "网易云动态壁纸.exe");
-        public readonly string Home = Path.Combine(Path.GetTempPath(), "nw-test-" + Guid.NewGuid().ToString("N"));
+        public readonly string Home;
         public readonly Dictionary<string, string> Env = new Dictionary<string, string>();
         private readonly List<Process> started = new List<Process>();
 
-        public Machine()
+        public Machine(string prefix = "nw-test-")
         {
+            Home = Path.Combine(Path.GetTempPath(), prefix + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(Home, "work"));
             Assert.Equal(0, Wait(Start("bash", "\"" + Path.Combine(Repo, "stubs", "setup.sh") + "\"", Home), 60000));
         }
