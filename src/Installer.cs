@@ -412,7 +412,7 @@ namespace NeteaseWallpaper
                 // could be garbled; the portable Node is then named relative to the script, any
                 // other Node is expected on PATH.
                 string nodeRef = IsAscii(node) ? "\"" + node + "\""
-                    : string.Equals(node, Path.Combine(dir, "node", "node.exe"), StringComparison.OrdinalIgnoreCase) ? "\"%~dp0node\\node.exe\"" : "node";
+                    : string.Equals(node, NodeSetup.FindPortable(dir), StringComparison.OrdinalIgnoreCase) ? "\"%~dp0node\\node.exe\"" : "node";
                 string content =
                     "@echo off\r\n" +
                     "cd /d \"%~dp0\"\r\n" +
