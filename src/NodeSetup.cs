@@ -3,6 +3,8 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Net;
+using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Microsoft.Win32;
 
@@ -207,15 +209,13 @@ namespace NeteaseWallpaper
             // (head + files). This avoids pulling a full JSON library in for one file.
             string best = null;
             int bestMaj = -1, bestMin = -1, bestPatch = -1;
-            System.Text.RegularExpressions.MatchCollection ms =
-                System.Text.RegularExpressions.Regex.Matches(json, "\"version\"\\s*:\\s*\"(v\\d+\\.\\d+\\.\\d+)\"");
-            foreach (System.Text.RegularExpressions.Match m in ms)
+            foreach (Match m in Regex.Matches(json, "\"version\"\\s*:\\s*\"(v\\d+\\.\\d+\\.\\d+)\""))
             {
                 int start = m.Index;
                 int end = Math.Min(json.Length, start + 1000);
                 string window = json.Substring(start, end - start);
                 if (window.IndexOf(ZipNamePattern) < 0) continue;
-                var ltsM = System.Text.RegularExpressions.Regex.Match(window,
+                var ltsM = Regex.Match(window,
                     "\"lts\"\\s*:\\s*(\"[^\"]*\"|true|false)");
                 if (!ltsM.Success || ltsM.Groups[1].Value == "false") continue;
                 string tag = m.Groups[1].Value.Substring(1);
@@ -239,7 +239,7 @@ namespace NeteaseWallpaper
             req.Proxy = null;
             req.UserAgent = "NeteaseWallpaper/1.0";
             using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse())
-            using (StreamReader sr = new StreamReader(resp.GetResponseStream(), System.Text.Encoding.UTF8))
+            using (StreamReader sr = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
                 return sr.ReadToEnd();
         }
 
