@@ -554,7 +554,7 @@ namespace NeteaseWallpaper
             bool haveWe = false;
             try { haveWe = File.Exists(Path.Combine(weSrc, "project.json")); } catch { }
             // 给用户看的提示都先攒起来，最后（交互模式下）只弹一个框
-            string who = have > 0
+            string wallpaperTip = have > 0
                 ? "包里自带的 " + have + " 个壁纸已经放进 " + wdir + "，在换壁纸页面上点一下就能用"
                 : "你还可以自己把任意 mp4 放进 " + wdir + "，换壁纸页面上就能看到";
 
@@ -646,14 +646,14 @@ namespace NeteaseWallpaper
                 Log.Write("• 没探测到 Wallpaper Engine —— 这**不影响**主要功能，属于正常情况：");
                 Log.Write("   · 「桌面壁纸」（把歌画到真实桌面）需要 Wallpaper Engine，暂时用不了；");
                 Log.Write("   · 「网易云窗口的背景壁纸」照常能用：启动后打开 http://127.0.0.1:" + 3210 + "/switch");
-                Log.Write("     " + who + "。");
+                Log.Write("     " + wallpaperTip + "。");
                 Log.Write("   · 想要桌面壁纸：去 Steam 买 Wallpaper Engine（付费），装好后再点一次「安装」。");
                 Log.Write("   （探测是读注册表和常见目录 —— 装在非默认位置时有可能探不到，不代表一定没装。）");
                 notes.Add("这台电脑上没探测到 Wallpaper Engine —— 这只是说明，不是出错：");
                 notes.Add("");
                 notes.Add("• 「桌面壁纸」（把正在播的歌画到真实桌面上）需要 Wallpaper Engine，暂时用不了。");
                 notes.Add("• 「网易云窗口的背景壁纸」照常能用，什么都不缺：");
-                notes.Add("  " + who + "。");
+                notes.Add("  " + wallpaperTip + "。");
                 notes.Add("· 想要桌面壁纸：去 Steam 买 Wallpaper Engine（付费软件），装好后再点一次「安装」。");
                 notes.Add("");
                 notes.Add("（探测是读注册表和常见目录，装在非默认位置时有可能探不到 —— 不代表一定没装。）");

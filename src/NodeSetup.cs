@@ -220,11 +220,11 @@ namespace NeteaseWallpaper
                 if (!ltsM.Success || ltsM.Groups[1].Value == "false") continue;
                 string tag = m.Groups[1].Value.Substring(1);
                 string[] parts = tag.Split('.');
-                int maj = int.Parse(parts[0]), mn = int.Parse(parts[1]), pa = int.Parse(parts[2]);
-                if (maj > bestMaj || (maj == bestMaj && (mn > bestMin ||
-                    (mn == bestMin && pa > bestPatch))))
+                int maj = int.Parse(parts[0]), min = int.Parse(parts[1]), patch = int.Parse(parts[2]);
+                if (maj > bestMaj || (maj == bestMaj && (min > bestMin ||
+                    (min == bestMin && patch > bestPatch))))
                 {
-                    bestMaj = maj; bestMin = mn; bestPatch = pa;
+                    bestMaj = maj; bestMin = min; bestPatch = patch;
                     best = m.Groups[1].Value;
                 }
             }
